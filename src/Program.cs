@@ -40,6 +40,10 @@ namespace WelreVan
 
         static string FilePath { get { return Path.Combine(Dir, "settings.json"); } }
 
+        /// <summary>
+        /// Base address of the account server; runs and tests here point it at the stand-in.
+        /// </summary>
+        public string ApiUrl { get; set; } = "https://garratro.example/vpn/api/";
         public string Token { get; set; }
         /// <summary>
         /// The default "auto" matches entry 0 of the server list.
