@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Net.Http;
 using System.Threading;
@@ -50,7 +51,7 @@ namespace WelreVan
         /// </summary>
         public string Node { get; set; } = "auto";      // "auto" или ключ сервера
         public string SplitMode { get; set; } = "all";
-        public System.Collections.Generic.List<string> SplitApps { get; set; } = new System.Collections.Generic.List<string>();
+        public List<string> SplitApps { get; set; } = new List<string>();
         public bool TrayHintShown { get; set; }
         public bool ConnectOnStart { get; set; }
 
