@@ -328,7 +328,7 @@ namespace WelreVan
         {
             // Also used from the tray after Hide, so the window is restored from minimized and
             // brought forward.
-            base.Show();
+            Show();
             WindowState = FormWindowState.Normal;
             Activate();
         }
